@@ -15,8 +15,8 @@ namespace HTRA_CSharp_Examples
             int UsbDeviceIndex = 0;
             BootProfile_TypeDef DeviceBootCommand = new BootProfile_TypeDef();
             BootInfo_TypeDef DeviceBootStatus = new BootInfo_TypeDef();
-            DeviceBootCommand.DevicePowerSupply = DevicePowerSupply_TypeDef.USBPower;
-            DeviceBootCommand.PhysicalInterface = PhysicalInterface_TypeDef.USBChannel;
+            DeviceBootCommand.DevicePowerSupply = DevicePowerSupply_TypeDef.DevicePowerSupply_USB;
+            DeviceBootCommand.PhysicalInterface = PhysicalInterface_TypeDef.PhysicalInterface_USB;
             Status = Device_Open(ref DeviceHandle, UsbDeviceIndex, ref DeviceBootCommand, ref DeviceBootStatus);
             if (Status == 0)
             {

@@ -1,0 +1,370 @@
+// Stand-in for the analyzer's HtraApi library and for the analyzer itself, which can't be had here.
+// The simulated device answers from its settings (HTRA_* environment variables, see README.md).
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+
+public class HtraApi
+{
+    public class Defines
+    {
+        public const int ERR_USBPOWERSUPPLY_FAILED = -1;
+        public const int ERR_RF_CALIBRATION_FILE_MISSING = -3;
+        public const int ERR_IF_CALIBRATION_FILE_MISSING = -4;
+        public const int ERR_CONFIGURATION_FILE_MISSING = -5;
+        public const int ERR_SPECIFICATION_FILE_MISSING = -6;
+        public const int ERR_SERIAL_NUM_MISMATCH = -8;
+        public const int ERR_BAD_MEASUREMENT_PACKET = -9;
+        public const int ERR_DATA_TRANSFER_TIMEOUT = -10;
+        public const int ERR_IQ_SATURATION = -12;
+        public const int WAR_TEMPERATURE_TRANSIENT = -14;
+        public const int WAR_DEVICE_STATE = -15;
+    }
+
+    // Returned for a closed or zero handle and for arguments the call can't use.
+    const int InvalidCall = -2;
+
+    public enum DevicePowerSupply_TypeDef { DevicePowerSupply_USB }
+    public enum PhysicalInterface_TypeDef { PhysicalInterface_USB }
+    public enum RBWMode_TypeDef { STD }
+    public enum SWP_FreqAssignment_TypeDef { SWP_FreqAssignment_StartStop, SWP_FreqAssignment_CenterSpan }
+    public enum SWPApplication_TypeDef { SWPApplication_FreqSpec }
+    public enum SmoothMethod_TypeDef { SmoothMethod_UnWeight }
+    public enum ASG_Mode_TypeDef { ASG_Mode_CW }
+    public enum ASG_Port_TypeDef { ASG_Port_RF1 }
+    public enum TriggerMode_TypeDef { TriggerMode_SingleShot }
+    public enum DET_TriggerSource_TypeDef { DET_TriggerSource_SOFT }
+    public enum IQS_TriggerSource_TypeDef { IQS_TriggerSource_SOFT }
+    public enum DataFormat_TypeDef { DataFormat_Int8 }
+
+    public struct BootProfile_TypeDef
+    {
+        public DevicePowerSupply_TypeDef DevicePowerSupply;
+        public PhysicalInterface_TypeDef PhysicalInterface;
+    }
+
+    public struct DeviceInfo_TypeDef
+    {
+        public UInt64 DeviceUID;
+        public UInt16 Model;
+        public UInt32 MFWVersion;
+        public UInt32 FFWVersion;
+    }
+
+    public struct BootInfo_TypeDef
+    {
+        public DeviceInfo_TypeDef DeviceInfo;
+        public UInt32 BusSpeed;
+    }
+
+    public struct DeviceState_TypeDef
+    {
+        public Int16 Temperature;
+    }
+
+    public struct MeasAuxInfo_TypeDef
+    {
+    }
+
+    public struct SWP_Profile_TypeDef
+    {
+        public double StartFreq_Hz;
+        public double StopFreq_Hz;
+        public double CenterFreq_Hz;
+        public double Span_Hz;
+        public double RBW_Hz;
+        public RBWMode_TypeDef RBWMode;
+        public SWP_FreqAssignment_TypeDef FreqAssignment;
+    }
+
+    public struct SWP_TraceInfo_TypeDef
+    {
+        public int FullsweepTracePoints;
+        public int PartialsweepTracePoints;
+        public int TotalHops;
+    }
+
+    public struct ASG_Profile_TypeDef
+    {
+        public double CenterFreq_Hz;
+        public double Level_dBm;
+        public ASG_Mode_TypeDef Mode;
+        public ASG_Port_TypeDef Port;
+    }
+
+    public struct ASG_Info_TypeDef
+    {
+    }
+
+    public struct DET_Profile_TypeDef
+    {
+        public double CenterFreq_Hz;
+        public double RefLevel_dBm;
+        public int DecimateFactor;
+        public DET_TriggerSource_TypeDef TriggerSource;
+        public TriggerMode_TypeDef TriggerMode;
+    }
+
+    public struct DET_StreamInfo_TypeDef
+    {
+        public int PacketSamples;
+    }
+
+    public struct DET_TriggerInfo_TypeDef
+    {
+    }
+
+    public struct IQS_Profile_TypeDef
+    {
+        public double CenterFreq_Hz;
+        public double RefLevel_dBm;
+        public int DecimateFactor;
+        public DataFormat_TypeDef DataFormat;
+        public TriggerMode_TypeDef TriggerMode;
+        public IQS_TriggerSource_TypeDef TriggerSource;
+        public int BusTimeout_ms;
+    }
+
+    public struct IQS_StreamInfo_TypeDef
+    {
+        public int PacketSamples;
+        public double IQSampleRate;
+    }
+
+    public struct IQStream_TypeDef
+    {
+        public IntPtr AlternIQStream;
+        public IQS_Profile_TypeDef IQS_Profile;
+        public IQS_StreamInfo_TypeDef IQS_StreamInfo;
+    }
+
+    public struct Filter_TypeDef
+    {
+        public int n;
+        public float fc;
+        public float As;
+        public float mu;
+    }
+
+    // Settings: the analyzer on USB index 0 (0: none attached) and the signal at its RF input.
+    static readonly UInt16 DeviceModel = (UInt16)Setting("HTRA_DEVICE_MODEL", 94);
+
+    static double Setting(string Name, double Unset)
+    {
+        string value = Environment.GetEnvironmentVariable(Name);
+        return string.IsNullOrEmpty(value) ? Unset : double.Parse(value, CultureInfo.InvariantCulture);
+    }
+
+    // The stand-in's version, packed as major << 16 | minor << 8 | revision.
+    const int APIVersion = 1 << 16 | 0 << 8 | 0;
+
+    // Open handles, each a number of its own that leads to the state behind it.
+    static readonly Dictionary<IntPtr, object> Handles = new Dictionary<IntPtr, object>();
+    static int LastHandle;
+
+    static IntPtr NewHandle(object State)
+    {
+        lock (Handles)
+        {
+            IntPtr handle = (IntPtr)(++LastHandle);
+            Handles[handle] = State;
+            return handle;
+        }
+    }
+
+    static T Lookup<T>(IntPtr Handle) where T : class
+    {
+        lock (Handles)
+        {
+            return Handles.TryGetValue(Handle, out object state) ? state as T : null;
+        }
+    }
+
+    // The simulated analyzer behind a device handle.
+    class SimulatedDevice
+    {
+        public DeviceInfo_TypeDef Info;
+    }
+
+    public static int Get_APIVersion()
+    {
+        return APIVersion;
+    }
+
+    public static int Device_Open(ref IntPtr Device, int DeviceNum, ref BootProfile_TypeDef BootProfile, ref BootInfo_TypeDef BootInfo)
+    {
+        if (DeviceNum != 0 || DeviceModel == 0)
+        {
+            return Defines.ERR_USBPOWERSUPPLY_FAILED;
+        }
+        SimulatedDevice device = new SimulatedDevice();
+        device.Info.Model = DeviceModel;
+        device.Info.DeviceUID = 0x20C5_0000_0000_0000UL | (UInt64)DeviceModel << 16 | (UInt32)DeviceNum;
+        device.Info.MFWVersion = 2 << 16 | 1 << 8 | 7;
+        device.Info.FFWVersion = 3 << 16 | 4 << 8 | 0;
+        Device = NewHandle(device);
+        BootInfo.DeviceInfo = device.Info;
+        BootInfo.BusSpeed = 5000; // USB 3.0, in Mbit/s
+        return 0;
+    }
+
+    public static int Device_Close(ref IntPtr Device)
+    {
+        lock (Handles)
+        {
+            if (Lookup<SimulatedDevice>(Device) == null)
+            {
+                return InvalidCall;
+            }
+            Handles.Remove(Device);
+        }
+        Device = IntPtr.Zero;
+        return 0;
+    }
+
+    public static int Device_QueryDeviceInfo_Realtime(ref IntPtr Device, ref DeviceInfo_TypeDef DeviceInfo)
+    {
+        SimulatedDevice device = Lookup<SimulatedDevice>(Device);
+        if (device == null)
+        {
+            return InvalidCall;
+        }
+        DeviceInfo = device.Info;
+        return 0;
+    }
+
+    public static int Device_QueryDeviceState_Realtime(ref IntPtr Device, ref DeviceState_TypeDef DeviceState)
+    {
+        if (Lookup<SimulatedDevice>(Device) == null)
+        {
+            return InvalidCall;
+        }
+        DeviceState.Temperature = 4250; // hundredths of a degree
+        return 0;
+    }
+
+    public static int SWP_ProfileDeInit(ref IntPtr Device, ref SWP_Profile_TypeDef UserProfile_O)
+    {
+        return 0;
+    }
+
+    public static int SWP_Configuration(ref IntPtr Device, ref SWP_Profile_TypeDef UserProfile_I, ref SWP_Profile_TypeDef UserProfile_O, ref SWP_TraceInfo_TypeDef TraceInfo_O)
+    {
+        return 0;
+    }
+
+    public static int SWP_AutoSet(ref IntPtr Device, SWPApplication_TypeDef Application, ref SWP_Profile_TypeDef UserProfile_I, ref SWP_Profile_TypeDef UserProfile_O, ref SWP_TraceInfo_TypeDef TraceInfo_O, byte ReConfig)
+    {
+        return 0;
+    }
+
+    public static int SWP_GetFullSweep(ref IntPtr Device, double[] Freq_Hz, float[] PowerSpec_dBm, ref MeasAuxInfo_TypeDef MeasAuxInfo)
+    {
+        return 0;
+    }
+
+    public static int SWP_GetPartialSweep(ref IntPtr Device, double[] Freq_Hz, float[] PowerSpec_dBm, ref int HopIndex, ref int SweepPercentage, ref MeasAuxInfo_TypeDef MeasAuxInfo)
+    {
+        return 0;
+    }
+
+    public static int ASG_ProfileDeInit(ref IntPtr Device, ref ASG_Profile_TypeDef UserProfile_O)
+    {
+        return 0;
+    }
+
+    public static int ASG_Configuration(ref IntPtr Device, ref ASG_Profile_TypeDef UserProfile_I, ref ASG_Profile_TypeDef UserProfile_O, ref ASG_Info_TypeDef ASG_Info)
+    {
+        return 0;
+    }
+
+    public static int DET_ProfileDeInit(ref IntPtr Device, ref DET_Profile_TypeDef UserProfile_O)
+    {
+        return 0;
+    }
+
+    public static int DET_Configuration(ref IntPtr Device, ref DET_Profile_TypeDef UserProfile_I, ref DET_Profile_TypeDef UserProfile_O, ref DET_StreamInfo_TypeDef StreamInfo)
+    {
+        return 0;
+    }
+
+    public static int DET_BusTriggerStart(ref IntPtr Device)
+    {
+        return 0;
+    }
+
+    public static int DET_GetPowerStream(ref IntPtr Device, float[] PowerStream, ref float ScaleToV, ref DET_TriggerInfo_TypeDef TriggerInfo, ref MeasAuxInfo_TypeDef MeasAuxInfo)
+    {
+        return 0;
+    }
+
+    public static int DET_BusTriggerStop(ref IntPtr Device)
+    {
+        return 0;
+    }
+
+    public static int IQS_ProfileDeInit(ref IntPtr Device, ref IQS_Profile_TypeDef UserProfile_O)
+    {
+        return 0;
+    }
+
+    public static int IQS_Configuration(ref IntPtr Device, ref IQS_Profile_TypeDef UserProfile_I, ref IQS_Profile_TypeDef UserProfile_O, ref IQS_StreamInfo_TypeDef StreamInfo)
+    {
+        return 0;
+    }
+
+    public static int IQS_BusTriggerStart(ref IntPtr Device)
+    {
+        return 0;
+    }
+
+    public static int IQS_GetIQStream_PM1(ref IntPtr Device, ref IQStream_TypeDef IQStream)
+    {
+        return 0;
+    }
+
+    public static int ADM_Open(ref IntPtr AnalogMod)
+    {
+        return 0;
+    }
+
+    public static int ADM_FMDemod(ref IntPtr AnalogMod, IntPtr Source, DataFormat_TypeDef DataFormat, int Samples, double SampleRate, bool Reset, float[] Destination)
+    {
+        return 0;
+    }
+
+    public static int ADM_AMDemod(ref IntPtr AnalogMod, IntPtr Source, DataFormat_TypeDef DataFormat, int Samples, double SampleRate, float[] Destination)
+    {
+        return 0;
+    }
+
+    public static int DSP_Open(ref IntPtr DSP)
+    {
+        return 0;
+    }
+
+    public static int DSP_LPF_DeInit(ref Filter_TypeDef Filter)
+    {
+        return 0;
+    }
+
+    public static int DSP_LPF_Configuration(ref IntPtr DSP, ref Filter_TypeDef Filter_I, ref Filter_TypeDef Filter_O)
+    {
+        return 0;
+    }
+
+    public static int DSP_LPF_Execute_Real(ref IntPtr DSP, float[] Signal, float[] Filtered)
+    {
+        return 0;
+    }
+
+    public static int DSP_TraceSmooth(float[] Trace, uint TraceSize, SmoothMethod_TypeDef Method, uint RightLimit, uint LeftLimit, uint MidPoint)
+    {
+        return 0;
+    }
+
+    public static int DSP_TraceAnalysis_PhaseNoise(double[] Freq_Hz, float[] PowerSpec_dBm, double[] OffsetFreqs, uint TraceSize, int OffsetCount, double[] FreqOffsets, float[] PhaseNoise)
+    {
+        return 0;
+    }
+}
