@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Threading;
 
 public class HtraApi
 {
@@ -148,11 +149,42 @@ public class HtraApi
 
     // Settings: the analyzer on USB index 0 (0: none attached) and the signal at its RF input.
     static readonly UInt16 DeviceModel = (UInt16)Setting("HTRA_DEVICE_MODEL", 94);
+    static readonly double Signal_Hz = Setting("HTRA_SIGNAL_HZ", double.NaN); // NaN: noise only
+    static readonly double Signal_dBm = Setting("HTRA_SIGNAL_DBM", -30);
 
     static double Setting(string Name, double Unset)
     {
         string value = Environment.GetEnvironmentVariable(Name);
         return string.IsNullOrEmpty(value) ? Unset : double.Parse(value, CultureInfo.InvariantCulture);
+    }
+
+    // Thermal noise at the input, and the parts of a sweep.
+    const double NoiseDensity_dBmHz = -160;
+    const double HopWidth_Hz = 100e6;
+    const int FullSweepTime_ms = 100;
+
+    // The noise floor in a bandwidth, in dBm, with a random ripple of up to 1 dB either way.
+    static double NoiseFloor_dBm(double Bandwidth_Hz)
+    {
+        return NoiseDensity_dBmHz + 10 * Math.Log10(Bandwidth_Hz) + (2 * Random.Shared.NextDouble() - 1);
+    }
+
+    static double Milliwatt(double Level_dBm)
+    {
+        return Math.Pow(10, Level_dBm / 10);
+    }
+
+    // The level a sweep reads at a frequency: the signal through a Gaussian RBW filter, -3 dB at
+    // RBW/2 from it, power-summed with the noise floor.
+    static float SweepLevel(double Freq_Hz, double RBW_Hz)
+    {
+        double power = Milliwatt(NoiseFloor_dBm(RBW_Hz));
+        if (!double.IsNaN(Signal_Hz))
+        {
+            double x = (Freq_Hz - Signal_Hz) / (RBW_Hz / 2);
+            power += Milliwatt(Signal_dBm - 3 * x * x);
+        }
+        return (float)(10 * Math.Log10(power));
     }
 
     // The stand-in's version, packed as major << 16 | minor << 8 | revision.
@@ -184,6 +216,9 @@ public class HtraApi
     class SimulatedDevice
     {
         public DeviceInfo_TypeDef Info;
+        public SWP_Profile_TypeDef Sweep;
+        public SWP_TraceInfo_TypeDef Trace;
+        public int NextHop;
     }
 
     public static int Get_APIVersion()
@@ -245,11 +280,54 @@ public class HtraApi
 
     public static int SWP_ProfileDeInit(ref IntPtr Device, ref SWP_Profile_TypeDef UserProfile_O)
     {
+        if (Lookup<SimulatedDevice>(Device) == null)
+        {
+            return InvalidCall;
+        }
+        UserProfile_O.FreqAssignment = SWP_FreqAssignment_TypeDef.SWP_FreqAssignment_StartStop;
+        UserProfile_O.StartFreq_Hz = 950e6;
+        UserProfile_O.StopFreq_Hz = 1050e6;
+        UserProfile_O.CenterFreq_Hz = 1e9;
+        UserProfile_O.Span_Hz = 100e6;
+        UserProfile_O.RBW_Hz = 100e3;
+        UserProfile_O.RBWMode = RBWMode_TypeDef.STD;
         return 0;
+    }
+
+    // The profile as applied, with its frequencies made consistent, and the trace it gives: points
+    // every RBW/2 from start to stop, swept in hops of HopWidth_Hz.
+    static SWP_TraceInfo_TypeDef SweepTrace(ref SWP_Profile_TypeDef Profile)
+    {
+        if (Profile.FreqAssignment == SWP_FreqAssignment_TypeDef.SWP_FreqAssignment_CenterSpan)
+        {
+            Profile.StartFreq_Hz = Profile.CenterFreq_Hz - Profile.Span_Hz / 2;
+            Profile.StopFreq_Hz = Profile.CenterFreq_Hz + Profile.Span_Hz / 2;
+        }
+        else
+        {
+            Profile.CenterFreq_Hz = (Profile.StartFreq_Hz + Profile.StopFreq_Hz) / 2;
+            Profile.Span_Hz = Profile.StopFreq_Hz - Profile.StartFreq_Hz;
+        }
+        SWP_TraceInfo_TypeDef trace = new SWP_TraceInfo_TypeDef();
+        trace.FullsweepTracePoints = (int)Math.Floor(Profile.Span_Hz / (Profile.RBW_Hz / 2) + 1e-6) + 1;
+        trace.TotalHops = Math.Max(1, (int)Math.Ceiling(Profile.Span_Hz / HopWidth_Hz - 1e-6));
+        trace.PartialsweepTracePoints = (trace.FullsweepTracePoints + trace.TotalHops - 1) / trace.TotalHops;
+        return trace;
     }
 
     public static int SWP_Configuration(ref IntPtr Device, ref SWP_Profile_TypeDef UserProfile_I, ref SWP_Profile_TypeDef UserProfile_O, ref SWP_TraceInfo_TypeDef TraceInfo_O)
     {
+        SimulatedDevice device = Lookup<SimulatedDevice>(Device);
+        if (device == null)
+        {
+            return InvalidCall;
+        }
+        SWP_Profile_TypeDef profile = UserProfile_I;
+        device.Trace = SweepTrace(ref profile);
+        device.Sweep = profile;
+        device.NextHop = 0;
+        UserProfile_O = profile;
+        TraceInfo_O = device.Trace;
         return 0;
     }
 
@@ -258,23 +336,69 @@ public class HtraApi
         return 0;
     }
 
+    // Points First to First + Count of the configured trace, at the start of the arrays.
+    static void SweepPoints(SimulatedDevice Device, int First, int Count, double[] Freq_Hz, float[] PowerSpec_dBm)
+    {
+        for (int i = 0; i < Count; i++)
+        {
+            Freq_Hz[i] = Device.Sweep.StartFreq_Hz + (First + i) * (Device.Sweep.RBW_Hz / 2);
+            PowerSpec_dBm[i] = SweepLevel(Freq_Hz[i], Device.Sweep.RBW_Hz);
+        }
+    }
+
     public static int SWP_GetFullSweep(ref IntPtr Device, double[] Freq_Hz, float[] PowerSpec_dBm, ref MeasAuxInfo_TypeDef MeasAuxInfo)
     {
+        SimulatedDevice device = Lookup<SimulatedDevice>(Device);
+        if (device == null || device.Trace.FullsweepTracePoints == 0)
+        {
+            return InvalidCall;
+        }
+        Thread.Sleep(FullSweepTime_ms);
+        SweepPoints(device, 0, device.Trace.FullsweepTracePoints, Freq_Hz, PowerSpec_dBm);
         return 0;
     }
 
     public static int SWP_GetPartialSweep(ref IntPtr Device, double[] Freq_Hz, float[] PowerSpec_dBm, ref int HopIndex, ref int SweepPercentage, ref MeasAuxInfo_TypeDef MeasAuxInfo)
     {
+        SimulatedDevice device = Lookup<SimulatedDevice>(Device);
+        if (device == null || device.Trace.FullsweepTracePoints == 0)
+        {
+            return InvalidCall;
+        }
+        SWP_TraceInfo_TypeDef trace = device.Trace;
+        HopIndex = device.NextHop;
+        device.NextHop = (HopIndex + 1) % trace.TotalHops;
+        SweepPercentage = (HopIndex + 1) * 100 / trace.TotalHops;
+        int first = HopIndex * trace.PartialsweepTracePoints;
+        Thread.Sleep(TimeSpan.FromMilliseconds((double)FullSweepTime_ms / trace.TotalHops));
+        SweepPoints(device, first, Math.Min(trace.PartialsweepTracePoints, trace.FullsweepTracePoints - first), Freq_Hz, PowerSpec_dBm);
         return 0;
     }
 
     public static int ASG_ProfileDeInit(ref IntPtr Device, ref ASG_Profile_TypeDef UserProfile_O)
     {
+        if (Lookup<SimulatedDevice>(Device) == null)
+        {
+            return InvalidCall;
+        }
+        UserProfile_O.CenterFreq_Hz = 1e9;
+        UserProfile_O.Level_dBm = -30;
+        UserProfile_O.Mode = ASG_Mode_TypeDef.ASG_Mode_CW;
+        UserProfile_O.Port = ASG_Port_TypeDef.ASG_Port_RF1;
         return 0;
     }
 
+    // Applies the generator's profile; its output shows as a line on standard error.
     public static int ASG_Configuration(ref IntPtr Device, ref ASG_Profile_TypeDef UserProfile_I, ref ASG_Profile_TypeDef UserProfile_O, ref ASG_Info_TypeDef ASG_Info)
     {
+        if (Lookup<SimulatedDevice>(Device) == null)
+        {
+            return InvalidCall;
+        }
+        UserProfile_O = UserProfile_I;
+        Console.Error.WriteLine(string.Format(CultureInfo.InvariantCulture, "ASG {0} {1} {2:F3} MHz {3:F2} dBm",
+            UserProfile_O.Port.ToString().Substring("ASG_Port_".Length), UserProfile_O.Mode.ToString().Substring("ASG_Mode_".Length),
+            UserProfile_O.CenterFreq_Hz / 1e6, UserProfile_O.Level_dBm));
         return 0;
     }
 
