@@ -162,6 +162,8 @@ public class HtraApi
     const double NoiseDensity_dBmHz = -160;
     const double HopWidth_Hz = 100e6;
     const int FullSweepTime_ms = 100;
+    // The span SWP_AutoSet gives for a spectrum: phase noise is read out to 10 MHz from the carrier.
+    const double FreqSpecSpan_Hz = 25e6;
 
     // The noise floor in a bandwidth, in dBm, with a random ripple of up to 1 dB either way.
     static double NoiseFloor_dBm(double Bandwidth_Hz)
@@ -331,8 +333,23 @@ public class HtraApi
         return 0;
     }
 
+    // The profile with the span for the application around its center; a nonzero ReConfig applies it.
     public static int SWP_AutoSet(ref IntPtr Device, SWPApplication_TypeDef Application, ref SWP_Profile_TypeDef UserProfile_I, ref SWP_Profile_TypeDef UserProfile_O, ref SWP_TraceInfo_TypeDef TraceInfo_O, byte ReConfig)
     {
+        if (Lookup<SimulatedDevice>(Device) == null)
+        {
+            return InvalidCall;
+        }
+        SWP_Profile_TypeDef profile = UserProfile_I;
+        profile.Span_Hz = FreqSpecSpan_Hz;
+        profile.StartFreq_Hz = profile.CenterFreq_Hz - profile.Span_Hz / 2;
+        profile.StopFreq_Hz = profile.CenterFreq_Hz + profile.Span_Hz / 2;
+        if (ReConfig != 0)
+        {
+            return SWP_Configuration(ref Device, ref profile, ref UserProfile_O, ref TraceInfo_O);
+        }
+        TraceInfo_O = SweepTrace(ref profile);
+        UserProfile_O = profile;
         return 0;
     }
 
@@ -482,13 +499,61 @@ public class HtraApi
         return 0;
     }
 
+    // Unweighted moving average in place: each point but MidPoint becomes the mean of the points
+    // from LeftLimit before it to RightLimit after it, as they were before smoothing.
     public static int DSP_TraceSmooth(float[] Trace, uint TraceSize, SmoothMethod_TypeDef Method, uint RightLimit, uint LeftLimit, uint MidPoint)
     {
+        double[] sums = new double[TraceSize + 1];
+        for (int i = 0; i < TraceSize; i++)
+        {
+            sums[i + 1] = sums[i] + Trace[i];
+        }
+        for (long i = 0; i < TraceSize; i++)
+        {
+            long first = Math.Max(0, i - LeftLimit);
+            long last = Math.Min(TraceSize - 1, i + RightLimit);
+            if (i != MidPoint)
+            {
+                Trace[i] = (float)((sums[last + 1] - sums[first]) / (last - first + 1));
+            }
+        }
         return 0;
     }
 
+    // For each offset from the carrier, the trace's highest point, the point nearest to it: its
+    // actual offset and its level relative to the carrier. Nonzero if an offset lies past the trace.
     public static int DSP_TraceAnalysis_PhaseNoise(double[] Freq_Hz, float[] PowerSpec_dBm, double[] OffsetFreqs, uint TraceSize, int OffsetCount, double[] FreqOffsets, float[] PhaseNoise)
     {
-        return 0;
+        int carrier = 0;
+        for (int i = 1; i < TraceSize; i++)
+        {
+            if (PowerSpec_dBm[i] > PowerSpec_dBm[carrier])
+            {
+                carrier = i;
+            }
+        }
+        double step = TraceSize > 1 ? Freq_Hz[1] - Freq_Hz[0] : 0;
+        int status = 0;
+        for (int k = 0; k < OffsetCount; k++)
+        {
+            double target = Freq_Hz[carrier] + OffsetFreqs[k];
+            if (target < Freq_Hz[0] - step / 2 || target > Freq_Hz[TraceSize - 1] + step / 2)
+            {
+                status = InvalidCall;
+                continue;
+            }
+            int nearest = Array.BinarySearch(Freq_Hz, 0, (int)TraceSize, target);
+            if (nearest < 0)
+            {
+                nearest = ~nearest;
+                if (nearest == TraceSize || (nearest > 0 && target - Freq_Hz[nearest - 1] < Freq_Hz[nearest] - target))
+                {
+                    nearest--;
+                }
+            }
+            FreqOffsets[k] = Freq_Hz[nearest] - Freq_Hz[carrier];
+            PhaseNoise[k] = PowerSpec_dBm[nearest] - PowerSpec_dBm[carrier];
+        }
+        return status;
     }
 }

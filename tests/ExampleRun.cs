@@ -14,11 +14,15 @@ namespace HTRA_CSharp_Examples.Tests
         readonly StringBuilder output = new StringBuilder();
         readonly StringBuilder errors = new StringBuilder();
 
+        // A null example starts the program with no name, as its default.
         public ExampleRun(string example, params (string Name, string Value)[] settings)
         {
             ProcessStartInfo start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet");
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "HTRA_CSharp_Examples.dll"));
-            start.ArgumentList.Add(example);
+            if (example != null)
+            {
+                start.ArgumentList.Add(example);
+            }
             start.RedirectStandardOutput = true;
             start.RedirectStandardError = true;
             start.StandardOutputEncoding = Encoding.UTF8;
