@@ -82,11 +82,11 @@ namespace HTRA_CSharp_Examples
                 Console.WriteLine("SWP_Configuration call is incorrect,Status = " + status);
                 // Close the device
                 Device_Close(ref handle);
+                return;
             }
             
 
-            // Sized from the stream info returned by DET_Configuration; if that call failed, this
-            // size comes from the empty struct.
+            // Sized from the stream info returned by DET_Configuration.
             float[] pointPower = new float[det_stream_info.PacketSamples];
             
             float gain = 0.0f;

@@ -189,6 +189,16 @@ public class HtraApi
         return (float)(10 * Math.Log10(power));
     }
 
+    // The detector's and the IQ stream's bandwidth is this rate over their DecimateFactor.
+    const double ADCSampleRate_Hz = 122.88e6;
+    const int DetectorPacketSamples = 8192; // at DecimateFactor 1
+    const int DetectorTimeout_ms = 1000;
+
+    static bool InBand(double Center_Hz, double Bandwidth_Hz)
+    {
+        return Math.Abs(Signal_Hz - Center_Hz) <= Bandwidth_Hz / 2;
+    }
+
     // The stand-in's version, packed as major << 16 | minor << 8 | revision.
     const int APIVersion = 1 << 16 | 0 << 8 | 0;
 
@@ -221,6 +231,9 @@ public class HtraApi
         public SWP_Profile_TypeDef Sweep;
         public SWP_TraceInfo_TypeDef Trace;
         public int NextHop;
+        public DET_Profile_TypeDef Detector;
+        public DET_StreamInfo_TypeDef DetectorStream;
+        public int DetectorPackets;
     }
 
     public static int Get_APIVersion()
@@ -421,26 +434,81 @@ public class HtraApi
 
     public static int DET_ProfileDeInit(ref IntPtr Device, ref DET_Profile_TypeDef UserProfile_O)
     {
+        if (Lookup<SimulatedDevice>(Device) == null)
+        {
+            return InvalidCall;
+        }
+        UserProfile_O.CenterFreq_Hz = 1e9;
+        UserProfile_O.RefLevel_dBm = 0;
+        UserProfile_O.DecimateFactor = 1;
+        UserProfile_O.TriggerSource = DET_TriggerSource_TypeDef.DET_TriggerSource_SOFT;
+        UserProfile_O.TriggerMode = TriggerMode_TypeDef.TriggerMode_SingleShot;
         return 0;
     }
 
     public static int DET_Configuration(ref IntPtr Device, ref DET_Profile_TypeDef UserProfile_I, ref DET_Profile_TypeDef UserProfile_O, ref DET_StreamInfo_TypeDef StreamInfo)
     {
+        SimulatedDevice device = Lookup<SimulatedDevice>(Device);
+        if (device == null || UserProfile_I.DecimateFactor < 1)
+        {
+            return InvalidCall;
+        }
+        device.Detector = UserProfile_I;
+        device.DetectorStream.PacketSamples = Math.Max(1, DetectorPacketSamples / UserProfile_I.DecimateFactor);
+        device.DetectorPackets = 0;
+        UserProfile_O = device.Detector;
+        StreamInfo = device.DetectorStream;
         return 0;
     }
 
+    // A single-shot soft trigger starts one acquisition of one packet.
     public static int DET_BusTriggerStart(ref IntPtr Device)
     {
+        SimulatedDevice device = Lookup<SimulatedDevice>(Device);
+        if (device == null || device.DetectorStream.PacketSamples == 0)
+        {
+            return InvalidCall;
+        }
+        device.DetectorPackets = 1;
         return 0;
     }
 
-    public static int DET_GetPowerStream(ref IntPtr Device, float[] PowerStream, ref float ScaleToV, ref DET_TriggerInfo_TypeDef TriggerInfo, ref MeasAuxInfo_TypeDef MeasAuxInfo)
+    // The power in the detector's band (signal plus noise floor), as amplitudes where full scale is
+    // the reference level; 10*log10(20*(p*ScaleFactor)^2) gives it in dBm.
+    public static int DET_GetPowerStream(ref IntPtr Device, float[] PowerStream, ref float ScaleFactor, ref DET_TriggerInfo_TypeDef TriggerInfo, ref MeasAuxInfo_TypeDef MeasAuxInfo)
     {
-        return 0;
+        SimulatedDevice device = Lookup<SimulatedDevice>(Device);
+        if (device == null)
+        {
+            return InvalidCall;
+        }
+        if (device.DetectorPackets == 0)
+        {
+            Thread.Sleep(DetectorTimeout_ms);
+            return Defines.ERR_DATA_TRANSFER_TIMEOUT;
+        }
+        device.DetectorPackets--;
+        DET_Profile_TypeDef profile = device.Detector;
+        double bandwidth = ADCSampleRate_Hz / profile.DecimateFactor;
+        bool signal = InBand(profile.CenterFreq_Hz, bandwidth);
+        double fullScale = Milliwatt(profile.RefLevel_dBm);
+        ScaleFactor = (float)(Math.Sqrt(fullScale / 20) / short.MaxValue);
+        for (int i = 0; i < device.DetectorStream.PacketSamples; i++)
+        {
+            double power = Milliwatt(NoiseFloor_dBm(bandwidth)) + (signal ? Milliwatt(Signal_dBm) : 0);
+            PowerStream[i] = (float)(Math.Sqrt(power / fullScale) * short.MaxValue);
+        }
+        return signal && Signal_dBm > profile.RefLevel_dBm ? Defines.ERR_IQ_SATURATION : 0;
     }
 
     public static int DET_BusTriggerStop(ref IntPtr Device)
     {
+        SimulatedDevice device = Lookup<SimulatedDevice>(Device);
+        if (device == null)
+        {
+            return InvalidCall;
+        }
+        device.DetectorPackets = 0;
         return 0;
     }
 

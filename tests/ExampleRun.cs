@@ -35,11 +35,23 @@ namespace HTRA_CSharp_Examples.Tests
                 start.Environment[name] = value;
             }
             process = new Process { StartInfo = start };
-            process.OutputDataReceived += (_, line) => { lock (output) { output.AppendLine(line.Data); } };
-            process.ErrorDataReceived += (_, line) => { lock (errors) { errors.AppendLine(line.Data); } };
+            process.OutputDataReceived += (_, line) => Collect(output, line.Data);
+            process.ErrorDataReceived += (_, line) => Collect(errors, line.Data);
             process.Start();
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
+        }
+
+        // Adds a line the program printed; null marks the end of its output.
+        static void Collect(StringBuilder text, string line)
+        {
+            lock (text)
+            {
+                if (line != null)
+                {
+                    text.Append(line).Append('\n');
+                }
+            }
         }
 
         public string Output { get { lock (output) { return output.ToString(); } } }

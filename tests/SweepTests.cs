@@ -14,7 +14,7 @@ namespace HTRA_CSharp_Examples.Tests
             using ExampleRun run = new ExampleRun("SWP_GetSpectrum_Standard", ("HTRA_SIGNAL_HZ", "500e6"), ("HTRA_SIGNAL_DBM", "-30"));
             Regex trace = new Regex(@"Get the full spectrum data  500000000  (\S+)");
             Assert.True(run.WaitFor(output => trace.Matches(output).Count >= 3), run.Output);
-            Assert.Contains("Device is opened successfully\nconfiguration delievery succeeded\n", run.Output.Replace("\r", ""));
+            Assert.Contains("Device is opened successfully\nconfiguration delievery succeeded\n", run.Output);
             Assert.All(trace.Matches(run.Output).Select(line => double.Parse(line.Groups[1].Value, CultureInfo.InvariantCulture)),
                 level => Assert.InRange(level, -30.5, -29.5));
         }
