@@ -52,8 +52,7 @@ namespace HTRA_CSharp_Examples
             for (int i = 0; i < floatAudioData.Length; i++)
             {
                 float sample = floatAudioData[i] * 32767f;
-                short sampleShort = (short)sample;
-                sampleShort = Clamp(sampleShort, -32768, 32767);
+                short sampleShort = (short)Math.Clamp(sample, -32768f, 32767f);
                 shortArray[i] = sampleShort;
             }
             return shortArray;
@@ -155,11 +154,10 @@ namespace HTRA_CSharp_Examples
             }
             else
             {
-                // Only the device is closed here; the method carries on and uses the closed
-                // handle.
                 Console.WriteLine("SWP_Configuration call is incorrect,Status = " + status);
                 // Close the device
                 Device_Close(ref handle);
+                return;
             }
 
             IntPtr admHandle = IntPtr.Zero;
@@ -172,11 +170,11 @@ namespace HTRA_CSharp_Examples
             IntPtr dspHandel = IntPtr.Zero;
             DSP_Open(ref dspHandel);
             Filter_TypeDef filter = new Filter_TypeDef();
+            DSP_LPF_DeInit(ref filter);
             filter.As = 90.0f;
             filter.fc = 0.025f;
             filter.n = 90;
             filter.mu = 0.0f;
-            DSP_LPF_DeInit(ref filter);
             // The same filter struct is passed as both the input and output arguments.
             DSP_LPF_Configuration(ref dspHandel, ref filter, ref filter);
             // The player rate is fixed at 240000 Hz mono, independent of the stream's reported IQ
@@ -325,6 +323,7 @@ namespace HTRA_CSharp_Examples
                 Console.WriteLine("SWP_Configuration call is incorrect,Status = " + status);
                 // Close the device
                 Device_Close(ref handle);
+                return;
             }
 
             IntPtr admHandle = IntPtr.Zero;
@@ -335,11 +334,11 @@ namespace HTRA_CSharp_Examples
             IntPtr dspHandel = IntPtr.Zero;
             DSP_Open(ref dspHandel);
             Filter_TypeDef filter = new Filter_TypeDef();
+            DSP_LPF_DeInit(ref filter);
             filter.As = 90.0f;
             filter.fc = 0.025f;
             filter.n = 90;
             filter.mu = 0.0f;
-            DSP_LPF_DeInit(ref filter);
             DSP_LPF_Configuration(ref dspHandel, ref filter, ref filter);
             NAudioPlay nplayer = new NAudioPlay(240000, 1);
             nplayer.StartPlay();

@@ -2,7 +2,9 @@
 // The simulated device answers from its settings (HTRA_* environment variables, see README.md).
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 public class HtraApi
@@ -151,6 +153,9 @@ public class HtraApi
     static readonly UInt16 DeviceModel = (UInt16)Setting("HTRA_DEVICE_MODEL", 94);
     static readonly double Signal_Hz = Setting("HTRA_SIGNAL_HZ", double.NaN); // NaN: noise only
     static readonly double Signal_dBm = Setting("HTRA_SIGNAL_DBM", -30);
+    static readonly double SignalAudio_Hz = Setting("HTRA_SIGNAL_AUDIO_HZ", 1000);
+    static readonly double SignalFMDeviation_Hz = Setting("HTRA_SIGNAL_FM_DEV_HZ", 0);
+    static readonly double SignalAMDepth = Setting("HTRA_SIGNAL_AM_DEPTH", 0);
 
     static double Setting(string Name, double Unset)
     {
@@ -193,6 +198,9 @@ public class HtraApi
     const double ADCSampleRate_Hz = 122.88e6;
     const int DetectorPacketSamples = 8192; // at DecimateFactor 1
     const int DetectorTimeout_ms = 1000;
+    const int IQPacketSamples = 8192;
+    const double IQAcquisition_s = 10;
+    const double Int8FullScale = 127; // at RefLevel_dBm
 
     static bool InBand(double Center_Hz, double Bandwidth_Hz)
     {
@@ -234,6 +242,13 @@ public class HtraApi
         public DET_Profile_TypeDef Detector;
         public DET_StreamInfo_TypeDef DetectorStream;
         public int DetectorPackets;
+        public IQS_Profile_TypeDef IQ;
+        public IQS_StreamInfo_TypeDef IQInfo;
+        public int IQPackets;
+        public long IQSamplesSent;
+        public Stopwatch IQClock = new Stopwatch();
+        public double IQPhase;
+        public sbyte[] IQBuffer;
     }
 
     public static int Get_APIVersion()
@@ -514,56 +529,255 @@ public class HtraApi
 
     public static int IQS_ProfileDeInit(ref IntPtr Device, ref IQS_Profile_TypeDef UserProfile_O)
     {
+        if (Lookup<SimulatedDevice>(Device) == null)
+        {
+            return InvalidCall;
+        }
+        UserProfile_O.CenterFreq_Hz = 1e9;
+        UserProfile_O.RefLevel_dBm = -20;
+        UserProfile_O.DecimateFactor = 1;
+        UserProfile_O.DataFormat = DataFormat_TypeDef.DataFormat_Int8;
+        UserProfile_O.TriggerMode = TriggerMode_TypeDef.TriggerMode_SingleShot;
+        UserProfile_O.TriggerSource = IQS_TriggerSource_TypeDef.IQS_TriggerSource_SOFT;
+        UserProfile_O.BusTimeout_ms = 1000;
         return 0;
     }
 
     public static int IQS_Configuration(ref IntPtr Device, ref IQS_Profile_TypeDef UserProfile_I, ref IQS_Profile_TypeDef UserProfile_O, ref IQS_StreamInfo_TypeDef StreamInfo)
     {
+        SimulatedDevice device = Lookup<SimulatedDevice>(Device);
+        if (device == null || UserProfile_I.DecimateFactor < 1)
+        {
+            return InvalidCall;
+        }
+        device.IQ = UserProfile_I;
+        device.IQInfo.PacketSamples = IQPacketSamples;
+        device.IQInfo.IQSampleRate = ADCSampleRate_Hz / UserProfile_I.DecimateFactor;
+        device.IQPackets = 0;
+        UserProfile_O = device.IQ;
+        StreamInfo = device.IQInfo;
         return 0;
     }
 
+    // A single-shot soft trigger starts one acquisition of about IQAcquisition_s of samples.
     public static int IQS_BusTriggerStart(ref IntPtr Device)
     {
+        SimulatedDevice device = Lookup<SimulatedDevice>(Device);
+        if (device == null || device.IQInfo.PacketSamples == 0)
+        {
+            return InvalidCall;
+        }
+        device.IQPackets = (int)Math.Ceiling(IQAcquisition_s * device.IQInfo.IQSampleRate / device.IQInfo.PacketSamples);
+        device.IQSamplesSent = 0;
+        device.IQClock.Restart();
         return 0;
     }
 
+    // The next packet at the pace of the sample rate: the signal at its offset from the center,
+    // modulated by the audio tone, plus noise, as interleaved Int8 I and Q held until the next call.
     public static int IQS_GetIQStream_PM1(ref IntPtr Device, ref IQStream_TypeDef IQStream)
     {
-        return 0;
+        SimulatedDevice device = Lookup<SimulatedDevice>(Device);
+        if (device == null)
+        {
+            return InvalidCall;
+        }
+        IQS_Profile_TypeDef profile = device.IQ;
+        IQS_StreamInfo_TypeDef info = device.IQInfo;
+        if (device.IQPackets == 0)
+        {
+            IQStream.AlternIQStream = IntPtr.Zero;
+            Thread.Sleep(profile.BusTimeout_ms);
+            return Defines.ERR_DATA_TRANSFER_TIMEOUT;
+        }
+        device.IQPackets--;
+        double rate = info.IQSampleRate;
+        TimeSpan due = TimeSpan.FromSeconds((device.IQSamplesSent + info.PacketSamples) / rate);
+        if (due > device.IQClock.Elapsed)
+        {
+            Thread.Sleep(due - device.IQClock.Elapsed);
+        }
+        if (device.IQBuffer == null || device.IQBuffer.Length != 2 * info.PacketSamples)
+        {
+            device.IQBuffer = GC.AllocateArray<sbyte>(2 * info.PacketSamples, true);
+        }
+        bool signal = InBand(profile.CenterFreq_Hz, rate);
+        double amplitude = signal ? Int8FullScale * Math.Sqrt(Milliwatt(Signal_dBm - profile.RefLevel_dBm)) : 0;
+        double noise = Int8FullScale * Math.Sqrt(Milliwatt(NoiseFloor_dBm(rate) - profile.RefLevel_dBm) / 2);
+        for (int i = 0; i < info.PacketSamples; i++)
+        {
+            double audio = Math.Cos(2 * Math.PI * SignalAudio_Hz * (device.IQSamplesSent + i) / rate);
+            device.IQPhase = Math.IEEERemainder(device.IQPhase + 2 * Math.PI * (Signal_Hz - profile.CenterFreq_Hz + SignalFMDeviation_Hz * audio) / rate, 2 * Math.PI);
+            double envelope = amplitude * (1 + SignalAMDepth * audio);
+            device.IQBuffer[2 * i] = Int8Sample(envelope * Math.Cos(device.IQPhase) + noise * Gaussian());
+            device.IQBuffer[2 * i + 1] = Int8Sample(envelope * Math.Sin(device.IQPhase) + noise * Gaussian());
+        }
+        device.IQSamplesSent += info.PacketSamples;
+        IQStream.AlternIQStream = Marshal.UnsafeAddrOfPinnedArrayElement(device.IQBuffer, 0);
+        IQStream.IQS_Profile = profile;
+        IQStream.IQS_StreamInfo = info;
+        return signal && Signal_dBm > profile.RefLevel_dBm ? Defines.ERR_IQ_SATURATION : 0;
+    }
+
+    // Rounded and clipped to full scale.
+    static sbyte Int8Sample(double Value)
+    {
+        return (sbyte)Math.Clamp(Math.Round(Value), -Int8FullScale, Int8FullScale);
+    }
+
+    static double Gaussian()
+    {
+        return Math.Sqrt(-2 * Math.Log(1 - Random.Shared.NextDouble())) * Math.Cos(2 * Math.PI * Random.Shared.NextDouble());
+    }
+
+    // A demodulator's state: the last sample of the packet before, for the first phase step.
+    class Demodulator
+    {
+        public bool HasLast;
+        public double LastI, LastQ;
     }
 
     public static int ADM_Open(ref IntPtr AnalogMod)
     {
+        AnalogMod = NewHandle(new Demodulator());
         return 0;
     }
 
+    // Interleaved I and Q samples from a source pointer.
+    static sbyte[] ReadIQ(IntPtr Source, int Samples)
+    {
+        byte[] raw = new byte[2 * Samples];
+        Marshal.Copy(Source, raw, 0, raw.Length);
+        return (sbyte[])(Array)raw;
+    }
+
+    // The instantaneous frequency in Hz, from the phase step between successive samples.
     public static int ADM_FMDemod(ref IntPtr AnalogMod, IntPtr Source, DataFormat_TypeDef DataFormat, int Samples, double SampleRate, bool Reset, float[] Destination)
     {
+        Demodulator demodulator = Lookup<Demodulator>(AnalogMod);
+        if (demodulator == null || Source == IntPtr.Zero)
+        {
+            return InvalidCall;
+        }
+        sbyte[] iq = ReadIQ(Source, Samples);
+        demodulator.HasLast &= !Reset;
+        for (int i = 0; i < Samples; i++)
+        {
+            double I = iq[2 * i], Q = iq[2 * i + 1];
+            Destination[i] = demodulator.HasLast
+                ? (float)(Math.Atan2(Q * demodulator.LastI - I * demodulator.LastQ, I * demodulator.LastI + Q * demodulator.LastQ) * SampleRate / (2 * Math.PI))
+                : 0;
+            demodulator.LastI = I;
+            demodulator.LastQ = Q;
+            demodulator.HasLast = true;
+        }
         return 0;
     }
 
+    // The envelope |IQ| less its mean over the packet, in sample units.
     public static int ADM_AMDemod(ref IntPtr AnalogMod, IntPtr Source, DataFormat_TypeDef DataFormat, int Samples, double SampleRate, float[] Destination)
     {
+        if (Lookup<Demodulator>(AnalogMod) == null || Source == IntPtr.Zero)
+        {
+            return InvalidCall;
+        }
+        sbyte[] iq = ReadIQ(Source, Samples);
+        double sum = 0;
+        for (int i = 0; i < Samples; i++)
+        {
+            Destination[i] = (float)Math.Sqrt(iq[2 * i] * iq[2 * i] + iq[2 * i + 1] * iq[2 * i + 1]);
+            sum += Destination[i];
+        }
+        for (int i = 0; i < Samples; i++)
+        {
+            Destination[i] -= (float)(sum / Samples);
+        }
         return 0;
+    }
+
+    // A low-pass filter's taps and the inputs it still needs from the call before.
+    class LowPassFilter
+    {
+        public float[] Taps = { 1 };
+        public float[] History = new float[0];
     }
 
     public static int DSP_Open(ref IntPtr DSP)
     {
+        DSP = NewHandle(new LowPassFilter());
         return 0;
     }
 
     public static int DSP_LPF_DeInit(ref Filter_TypeDef Filter)
     {
+        Filter.n = 64;
+        Filter.fc = 0.1f;
+        Filter.As = 60;
+        Filter.mu = 0;
         return 0;
     }
 
+    // Designs an n-tap low-pass FIR: a sinc with cut-off fc (a fraction of the sample rate), centred
+    // mu samples off the middle, under a Kaiser window for As dB of stop-band attenuation.
     public static int DSP_LPF_Configuration(ref IntPtr DSP, ref Filter_TypeDef Filter_I, ref Filter_TypeDef Filter_O)
     {
+        LowPassFilter filter = Lookup<LowPassFilter>(DSP);
+        Filter_TypeDef design = Filter_I;
+        if (filter == null || design.n < 1 || design.fc <= 0 || design.fc >= 0.5f)
+        {
+            return InvalidCall;
+        }
+        double beta = design.As > 50 ? 0.1102 * (design.As - 8.7)
+            : design.As > 21 ? 0.5842 * Math.Pow(design.As - 21, 0.4) + 0.07886 * (design.As - 21) : 0;
+        double[] taps = new double[design.n];
+        double sum = 0;
+        for (int i = 0; i < design.n; i++)
+        {
+            double t = i - (design.n - 1) / 2.0 + design.mu;
+            double x = 2 * design.fc * t;
+            double r = design.n > 1 ? Math.Min(1, Math.Abs(2 * t / (design.n - 1))) : 0;
+            taps[i] = (x == 0 ? 1 : Math.Sin(Math.PI * x) / (Math.PI * x)) * BesselI0(beta * Math.Sqrt(1 - r * r));
+            sum += taps[i];
+        }
+        filter.Taps = Array.ConvertAll(taps, tap => (float)(tap / sum));
+        filter.History = new float[design.n - 1];
+        Filter_O = design;
         return 0;
     }
 
+    static double BesselI0(double X)
+    {
+        double sum = 1, term = 1;
+        for (int k = 1; term > 1e-12 * sum; k++)
+        {
+            term *= X * X / (4.0 * k * k);
+            sum += term;
+        }
+        return sum;
+    }
+
+    // Filters Signal into Filtered, with the inputs of earlier calls carried over.
     public static int DSP_LPF_Execute_Real(ref IntPtr DSP, float[] Signal, float[] Filtered)
     {
+        LowPassFilter filter = Lookup<LowPassFilter>(DSP);
+        if (filter == null)
+        {
+            return InvalidCall;
+        }
+        int carried = filter.History.Length;
+        float[] input = new float[carried + Signal.Length];
+        filter.History.CopyTo(input, 0);
+        Signal.CopyTo(input, carried);
+        for (int i = 0; i < Signal.Length; i++)
+        {
+            float sum = 0;
+            for (int k = 0; k < filter.Taps.Length; k++)
+            {
+                sum += filter.Taps[k] * input[carried + i - k];
+            }
+            Filtered[i] = sum;
+        }
+        Array.Copy(input, Signal.Length, filter.History, 0, carried);
         return 0;
     }
 
