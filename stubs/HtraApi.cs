@@ -170,6 +170,14 @@ public class HtraApi
     // The span SWP_AutoSet gives for a spectrum: phase noise is read out to 10 MHz from the carrier.
     const double FreqSpecSpan_Hz = 25e6;
 
+    // The detector's and the IQ stream's bandwidth is this rate over their DecimateFactor.
+    const double ADCSampleRate_Hz = 122.88e6;
+    const int DetectorPacketSamples = 8192; // at DecimateFactor 1
+    const int DetectorTimeout_ms = 1000;
+    const int IQPacketSamples = 8192;
+    const double IQAcquisition_s = 10;
+    const double Int8FullScale = 127; // at RefLevel_dBm
+
     // The noise floor in a bandwidth, in dBm, with a random ripple of up to 1 dB either way.
     static double NoiseFloor_dBm(double Bandwidth_Hz)
     {
@@ -193,14 +201,6 @@ public class HtraApi
         }
         return (float)(10 * Math.Log10(power));
     }
-
-    // The detector's and the IQ stream's bandwidth is this rate over their DecimateFactor.
-    const double ADCSampleRate_Hz = 122.88e6;
-    const int DetectorPacketSamples = 8192; // at DecimateFactor 1
-    const int DetectorTimeout_ms = 1000;
-    const int IQPacketSamples = 8192;
-    const double IQAcquisition_s = 10;
-    const double Int8FullScale = 127; // at RefLevel_dBm
 
     static bool InBand(double Center_Hz, double Bandwidth_Hz)
     {
@@ -264,7 +264,7 @@ public class HtraApi
         }
         SimulatedDevice device = new SimulatedDevice();
         device.Info.Model = DeviceModel;
-        device.Info.DeviceUID = 0x20C5_0000_0000_0000UL | (UInt64)DeviceModel << 16 | (UInt32)DeviceNum;
+        device.Info.DeviceUID = 0x20C5_0000_0000_0000UL | (UInt64)DeviceModel << 16;
         device.Info.MFWVersion = 2 << 16 | 1 << 8 | 7;
         device.Info.FFWVersion = 3 << 16 | 4 << 8 | 0;
         Device = NewHandle(device);
