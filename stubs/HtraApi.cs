@@ -592,10 +592,10 @@ public class HtraApi
         }
         device.IQPackets--;
         double rate = info.IQSampleRate;
-        TimeSpan due = TimeSpan.FromSeconds((device.IQSamplesSent + info.PacketSamples) / rate);
-        if (due > device.IQClock.Elapsed)
+        TimeSpan wait = TimeSpan.FromSeconds((device.IQSamplesSent + info.PacketSamples) / rate) - device.IQClock.Elapsed;
+        if (wait > TimeSpan.Zero)
         {
-            Thread.Sleep(due - device.IQClock.Elapsed);
+            Thread.Sleep(wait);
         }
         if (device.IQBuffer == null || device.IQBuffer.Length != 2 * info.PacketSamples)
         {
