@@ -597,10 +597,7 @@ public class HtraApi
         {
             Thread.Sleep(wait);
         }
-        if (device.IQBuffer == null || device.IQBuffer.Length != 2 * info.PacketSamples)
-        {
-            device.IQBuffer = GC.AllocateArray<sbyte>(2 * info.PacketSamples, true);
-        }
+        device.IQBuffer ??= GC.AllocateArray<sbyte>(2 * IQPacketSamples, true);
         bool signal = InBand(profile.CenterFreq_Hz, rate);
         double amplitude = signal ? Int8FullScale * Math.Sqrt(Milliwatt(Signal_dBm - profile.RefLevel_dBm)) : 0;
         double noise = Int8FullScale * Math.Sqrt(Milliwatt(NoiseFloor_dBm(rate) - profile.RefLevel_dBm) / 2);
