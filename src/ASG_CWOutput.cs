@@ -5,7 +5,7 @@ namespace HTRA_CSharp_Examples
 {
     /// <summary>
     /// Opens device 0, sets up a 1-2 GHz sweep and a CW tone on RF1, then reads full sweeps
-    /// forever; the method never returns after a successful open.
+    /// forever; the method never returns once the sweep is configured.
     /// </summary>
     class ASG_CWOutput
     {
@@ -65,6 +65,12 @@ namespace HTRA_CSharp_Examples
 
             // Sweep configuration delivery
             status = SWP_Configuration(ref handle, ref sweep_prof_in, ref sweep_prof_out, ref swp_info);
+            if (status != 0)
+            {
+                Console.WriteLine("SWP_Configuration call is incorrect,Status = " + status);
+                Device_Close(ref handle);
+                return;
+            }
             
             // Set the ASG CW signal
             ASG_Profile_TypeDef asg_prof_in = new ASG_Profile_TypeDef(); 

@@ -12,8 +12,7 @@ namespace HTRA_CSharp_Examples
     {
         public void Example()
         {
-            // Maps model codes to display names; a code not listed makes the lookup at the Model
-            // print throw KeyNotFoundException.
+            // Maps model codes to display names; a code not listed prints as Unknown.
             Dictionary<UInt16, string> dic = new Dictionary<UInt16, string>
             {
                 {12,"E90 R2"},
@@ -54,7 +53,7 @@ namespace HTRA_CSharp_Examples
             Console.WriteLine(string.Format("BusSpeed: {0}", boot_info.BusSpeed));
 
             // Get identify EEPEOM information
-            Console.WriteLine(string.Format("Model: {0},{1}", boot_info.DeviceInfo.Model, dic[boot_info.DeviceInfo.Model]));
+            Console.WriteLine(string.Format("Model: {0},{1}", boot_info.DeviceInfo.Model, dic.GetValueOrDefault(boot_info.DeviceInfo.Model, "Unknown")));
             Console.WriteLine("DeviceInfo.DeviceUID: " + string.Format("{0:X}", boot_info.DeviceInfo.DeviceUID));
 
             // Get device firmware verion

@@ -111,23 +111,29 @@ namespace HTRA_CSharp_Examples
                 status = Device_QueryDeviceState_Realtime(ref handle, ref devcfg_info);
             }
             // This branch is reached only when SWP_Configuration or the state query returned the
-            // serial mismatch code; other failures fall through to the sweep loop.
+            // serial mismatch code; other failures end the example below.
             if (status == HtraApi.Defines.ERR_SERIAL_NUM_MISMATCH)
             {
                 Console.WriteLine("错误-总线通信错误");
                 int cc = 0;
-                // Retries reconfigure with sweep_prof_in, not swp_prof, and give up after 20
-                // attempts.
+                // Retries reconfigure with the same swp_prof and give up after 20 attempts.
                 while (status == HtraApi.Defines.ERR_SERIAL_NUM_MISMATCH)
                 {
                     cc = cc + 1;
-                    status = SWP_Configuration(ref handle, ref sweep_prof_in, ref sweep_prof_out, ref swp_info);
+                    status = SWP_Configuration(ref handle, ref swp_prof, ref sweep_prof_out, ref swp_info);
                     if (cc == 20)
                     {
                         Console.WriteLine("20次调用SWP_Configuration仍然总线通信错误, 请联系技术支持人员");
+                        Device_Close(ref handle);
                         return;
                     }
                 }
+            }
+            if (status != 0)
+            {
+                Console.WriteLine("配置下发失败, Status = " + status);
+                Device_Close(ref handle);
+                return;
             }
 
             // Full sweep getting
@@ -139,6 +145,11 @@ namespace HTRA_CSharp_Examples
             {
                 // Get the sweep trace
                 status = SWP_GetFullSweep(ref handle, spectrumFreq, spectrumLevel, ref measAuxInfo);
+                if (status != 0)
+                {
+                    Console.WriteLine("获取扫描数据失败, Status = " + status);
+                    continue;
+                }
 
                 // Find the index of maximum power
                 int maxPowerIndex = findMaxPowerIndex(spectrumLevel, swp_info.FullsweepTracePoints);

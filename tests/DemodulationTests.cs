@@ -69,6 +69,17 @@ namespace HTRA_CSharp_Examples.Tests
         }
 
         [Fact]
+        public void AToneBeyondFullScaleIsClippedNotWrapped()
+        {
+            string file = Path.GetTempFileName();
+            using ExampleRun run = new ExampleRun("DSP_AMDemod", Signal("97.6e6", "-45", file, ("HTRA_SIGNAL_AM_DEPTH", "1")));
+            short[] tone = Audio(run, file, 1.5)[(AudioRate * 1)..];
+            // The example's scale of 28 takes a full-depth tone past full scale: its peaks clip, not wrap.
+            Assert.True(tone.Count(sample => sample == short.MaxValue || sample == short.MinValue) > tone.Length / 100);
+            File.Delete(file);
+        }
+
+        [Fact]
         public void ASignalAboveTheReferenceLevelWarnsOfSaturation()
         {
             using ExampleRun run = new ExampleRun("DSP_FMDemod", ("HTRA_SIGNAL_HZ", "101.1e6"), ("HTRA_SIGNAL_DBM", "-30"));

@@ -20,5 +20,14 @@ namespace HTRA_CSharp_Examples.Tests
             Assert.Matches(@"FPGA Firmware: \d+\.\d+\.\d+", output);
             Assert.Matches(@"Device Temperature: -?\d+(\.\d+)?℃", output);
         }
+
+        [Fact]
+        public void WithNoDeviceTheModelPrintsAsUnknown()
+        {
+            using ExampleRun run = new ExampleRun("Device_GetDeviceInfo", ("HTRA_DEVICE_MODEL", "0"));
+            Assert.True(run.WaitForExit());
+            Assert.Equal(0, run.ExitCode);
+            Assert.Contains("Device_Open: -1\nBusSpeed: 0\nModel: 0,Unknown\n", run.Output);
+        }
     }
 }
