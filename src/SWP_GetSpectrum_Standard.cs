@@ -26,19 +26,19 @@ namespace HTRA_CSharp_Examples
             {
                 switch (Status)
                 {
-                    case -1:
+                    case HtraApi.Defines.ERR_USBPOWERSUPPLY_FAILED:
                         Console.WriteLine("Error - Check the device power supply, data cable connection and driver installation");
                         return;
-                    case -3:
+                    case HtraApi.Defines.ERR_RF_CALIBRATION_FILE_MISSING:
                         Console.WriteLine("Error - RF calibration file is missing");
                         return;
-                    case -4:
+                    case HtraApi.Defines.ERR_IF_CALIBRATION_FILE_MISSING:
                         Console.WriteLine("Error - IF calibration file is missing");
                         return;
-                    case -5:
+                    case HtraApi.Defines.ERR_CONFIGURATION_FILE_MISSING:
                         Console.WriteLine("Error - Configuration file missing");
                         return;
-                    case -6:
+                    case HtraApi.Defines.ERR_SPECIFICATION_FILE_MISSING:
                         Console.WriteLine("Error - Device specification file is missing");
                         return;
                     default:
@@ -104,28 +104,28 @@ namespace HTRA_CSharp_Examples
                         // points from an earlier sweep when printed.
                         switch (Status)
                         {
-                            case -8 :
+                            case HtraApi.Defines.ERR_SERIAL_NUM_MISMATCH:
                                 Console.WriteLine("Error - Bus communication error");
                                 // A bus or data fault is handled by reconfiguring with the same
                                 // input profile before the next pass.
                                 Status = SWP_Configuration(ref DeviceHandle, ref InputProfile, ref ConfiguredProfile, ref TraceInfo);
                                 break;
-                            case -9 :
+                            case HtraApi.Defines.ERR_BAD_MEASUREMENT_PACKET:
                                 Console.WriteLine("Error - The data content is incorrect");
                                  Status = SWP_Configuration(ref DeviceHandle, ref InputProfile, ref ConfiguredProfile, ref TraceInfo);
                                 break;
-                            case -10 :
+                            case HtraApi.Defines.ERR_DATA_TRANSFER_TIMEOUT:
                                 Console.WriteLine("Warning - Get data timed out, check if the trigger source is triggered normally");
                                 // Warnings are only reported; the pass still ends and the next
                                 // pass retries without reconfiguring.
                                 break;
-                            case -12 :
+                            case HtraApi.Defines.ERR_IQ_SATURATION:
                                 Console.WriteLine("WARNING - IF saturation is recommended to be reconfigured, reference level <= signal power");
                                 break;
-                            case -14 :
+                            case HtraApi.Defines.WAR_TEMPERATURE_TRANSIENT:
                                 Console.WriteLine("Warning - The current device temperature has changed significantly relative to the configured temperature, and it is recommended to reconfigure");
                                 break;
-                            case -15 :
+                            case HtraApi.Defines.WAR_DEVICE_STATE:
                                 Console.WriteLine("Warning - There may be an anomaly in the hardware status of the device and reconfiguration is recommended");
                                 break;
                             default :
