@@ -165,7 +165,6 @@ namespace HTRA_CSharp_Examples
                 // Set the TraceSmooth formula
                 SmoothMethod_TypeDef smMethod;
                 smMethod = SmoothMethod_TypeDef.SmoothMethod_UnWeight;
-                smMethod = SmoothMethod_TypeDef.SmoothMethod_UnWeight;
 
                 // Assuming that the phase noise measurement range is 0-10 kHz, the index range of all sweep points
                 // participating in the average is obtained according to the sweep points
